@@ -140,9 +140,9 @@ namespace HotK2BinObj
                             bool binMatch = false;
                             if (src.includeSubBins)
                             {
-                                // This is a plain prefix test, ignoring case. Bin "News" also
-                                // matches "Newsroom/..", not only its sub-bins.
-                                if (newClip.binName.ToUpper().StartsWith(src.bin.ToUpper()))
+                                // The bin itself or one below it, ignoring case. Bin "News"
+                                // matches "News/Sub" but not "Newsroom".
+                                if (newClip.binName.ToUpper().Equals(src.bin.ToUpper()) || newClip.binName.ToUpper().StartsWith(src.bin.ToUpper().TrimEnd('/') + "/"))
                                     binMatch = true;
                             }
                             else

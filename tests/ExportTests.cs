@@ -21,5 +21,21 @@ namespace HotBinExport.Tests
             Thread.Sleep(1000);
             Assert.Equal(new[] { "story.mxf.MXF" }, Directory.GetFiles(service.Export).Select(Path.GetFileName));
         }
+
+        [Fact]
+        public void RuleMatchesItsBinAndWithSubBinsTheBinsBelowItIgnoringCase()
+        {
+            using RunningService service = new RunningService(export =>
+                Settings(Rule("V:/News", 1, export) + Rule("V:/sports", 0, export)));
+            service.Drop("V:/newsroom", "room.mxf", Clip);
+            service.Drop("V:/sports/deep", "deep.mxf", Clip);
+            service.Drop("V:/news/sub", "sub.mxf", Clip);
+            service.Drop("V:/sports", "match.mxf", Clip);
+
+            Assert.True(Arrives(Path.Combine(service.Export, "sub.mxf.MXF"), Clip));
+            Assert.True(Arrives(Path.Combine(service.Export, "match.mxf.MXF"), Clip));
+            Thread.Sleep(1000);
+            Assert.Equal(2, Directory.GetFiles(service.Export).Length);
+        }
     }
 }
