@@ -1,6 +1,6 @@
+using System;
 using System.IO;
-using System.Linq;
-using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 using static HotBinExport.Tests.RunningService;
 
@@ -8,8 +8,6 @@ namespace HotBinExport.Tests
 {
     public class ExportTests
     {
-        static readonly byte[] Clip = { 1, 2, 3, 4, 5 };
-
         [Fact]
         public void ClipAddedToMatchingBinIsExportedAndOtherBinsAreNot()
         {
@@ -18,8 +16,7 @@ namespace HotBinExport.Tests
             service.Drop("V:/news", "story.mxf", Clip);
 
             Assert.True(Arrives(Path.Combine(service.Export, "story.mxf.MXF"), Clip));
-            Thread.Sleep(1000);
-            Assert.Equal(new[] { "story.mxf.MXF" }, Directory.GetFiles(service.Export).Select(Path.GetFileName));
+            Assert.Equal(new[] { "story.mxf.MXF" }, service.Exported());
         }
 
         [Fact]
@@ -34,8 +31,43 @@ namespace HotBinExport.Tests
 
             Assert.True(Arrives(Path.Combine(service.Export, "sub.mxf.MXF"), Clip));
             Assert.True(Arrives(Path.Combine(service.Export, "match.mxf.MXF"), Clip));
-            Thread.Sleep(1000);
-            Assert.Equal(2, Directory.GetFiles(service.Export).Length);
+            Assert.Equal(new[] { "match.mxf.MXF", "sub.mxf.MXF" }, service.Exported());
+        }
+
+        [Fact]
+        public void FirstMatchingRuleNamesTheDestinationByItsType()
+        {
+            using RunningService service = new RunningService(export => Settings(
+                Rule("V:/news", 1, export, "P2", ".p2") + Rule("V:/news", 0, export)
+                + Rule("V:/promo", 0, export, "AS02") + Rule("V:/sports", 0, export, "GXF", "_hd")));
+            service.Drop("V:/news", "n.mxf", Clip);
+            service.Drop("V:/promo", "p.mxf", Clip);
+            service.Drop("V:/sports", "s.mxf", Clip);
+
+            Assert.True(Arrives(Path.Combine(service.Export, "n.mxf.p2"), Clip));
+            Assert.True(Arrives(Path.Combine(service.Export, "p.mxf"), Clip));
+            Assert.True(Arrives(Path.Combine(service.Export, "s.mxf.GXF_hd"), Clip));
+            Assert.Equal(new[] { "n.mxf.p2", "p.mxf", "s.mxf.GXF_hd" }, service.Exported());
+        }
+
+        [Fact]
+        public void ClipsArriveWithCredentialsInTheSettings()
+        {
+            using RunningService service = new RunningService(export => Settings(Rule("V:/news", 0, export),
+                "<Credential><UserName>editor</UserName><Password>secret</Password><Domain>LAB</Domain></Credential>"));
+            service.Drop("V:/news", "story.mxf", Clip);
+
+            Assert.True(Arrives(Path.Combine(service.Export, "story.mxf.MXF"), Clip));
+        }
+
+        [Fact]
+        public void StopReturnsWithTheTransferWorkersJoined()
+        {
+            using RunningService service = new RunningService(export => Settings(Rule("V:/news", 0, export)));
+            service.Drop("V:/news", "story.mxf", Clip);
+            Assert.True(Arrives(Path.Combine(service.Export, "story.mxf.MXF"), Clip));
+
+            Assert.True(Task.Run(service.Stop).Wait(TimeSpan.FromSeconds(20)));
         }
     }
 }

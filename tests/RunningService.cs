@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using HotK2BinObj;
 using StandIn;
@@ -16,6 +17,7 @@ namespace HotBinExport.Tests
     /// </summary>
     sealed class RunningService : IDisposable
     {
+        public static readonly byte[] Clip = { 1, 2, 3, 4, 5 };
         public const string SettingsPath = "C:\\profile\\config\\HotBinExportConfig.xml";
         public readonly string Dir = Directory.CreateTempSubdirectory("hotbin").FullName;
         public readonly HotK2Bin Service;
@@ -79,6 +81,15 @@ namespace HotBinExport.Tests
                 }
             }
             return false;
+        }
+
+        /// <summary>
+        /// The names in the export folder, after a moment for a clip exported wrongly to arrive.
+        /// </summary>
+        public string[] Exported()
+        {
+            Thread.Sleep(1000);
+            return Directory.GetFiles(Export).Select(Path.GetFileName).Order().ToArray();
         }
 
         public void Stop()
