@@ -61,13 +61,14 @@ namespace HotBinExport.Tests
         }
 
         [Fact]
-        public void StopReturnsWithTheTransferWorkersJoined()
+        public async Task StopReturnsWithTheTransferWorkersJoined()
         {
             using RunningService service = new RunningService(export => Settings(Rule("V:/news", 0, export)));
             service.Drop("V:/news", "story.mxf", Clip);
             Assert.True(Arrives(Path.Combine(service.Export, "story.mxf.MXF"), Clip));
 
-            Assert.True(Task.Run(service.Stop).Wait(TimeSpan.FromSeconds(20)));
+            Task stop = Task.Run(service.Stop);
+            Assert.Same(stop, await Task.WhenAny(stop, Task.Delay(TimeSpan.FromSeconds(20))));
         }
     }
 }
