@@ -47,12 +47,13 @@ namespace HotK2BinObj
 
             m_logger.LogMsg(EntryPtMsgType.STAT, 0, "Maximum concurrent transfers allowed in hotbin export service is " + m_numXfrs);
 
-            // The threads all share one static queue, so any idle worker picks up the next item.
+            // The threads all share one queue, so any idle worker picks up the next item.
             // Each worker gets the credentials as they were at startup, and later Updates do not
             // reach them.
+            ArrayQueue xfrItemList = new ArrayQueue();
             for (int i = 0; i < m_numXfrs; i++)
             {
-                m_xfrThreadObj[i] = new TransferThread((IXfrQueue2)iXfrQueue, m_logger);
+                m_xfrThreadObj[i] = new TransferThread((IXfrQueue2)iXfrQueue, m_logger, xfrItemList);
                 m_xfrThreadObj[i].SetCredential(m_configFile.GetUsername(), m_configFile.GetPassword(), m_configFile.GetDomain());
                 m_xfrThreads[i] = new Thread(new ThreadStart(m_xfrThreadObj[i].DoTransfer));
                 m_xfrThreads[i].IsBackground = true;
@@ -81,7 +82,7 @@ namespace HotK2BinObj
             m_monitorThreadObj.StopThread();
             m_movieMonitorThread.Join();
             // Every worker is flagged before any is joined. Each StopThread queues one dummy item,
-            // so every blocked Get wakes up and sees the flag.
+            // so every blocked Get wakes up and its worker ends.
             for (int i = 0; i < m_numXfrs; i++)
                 m_xfrThreadObj[i].StopThread();
             for (int i = 0; i < m_numXfrs; i++)
@@ -172,8 +173,8 @@ namespace HotK2BinObj
                                 dstUml = String.Format("/{0}File/{1}\\{2}{3}", dst.type, dst.folder, newClip.clipName, dst.option);
                             else
                                 dstUml = String.Format("/{0}File/{1}\\{2}.{3}{4}", dst.type, dst.folder, newClip.clipName, dst.type, dst.option);
-                            // Adding through worker 0 reaches every worker, because the queue is
-                            // static.
+                            // Adding through worker 0 reaches every worker, because they share
+                            // one queue.
                             m_xfrThreadObj[0].AddXfrItem(newClip.uml, dstUml);
                         }
                         newClip = m_monitorThreadObj.GetNextClip();

@@ -26,10 +26,10 @@ namespace HotK2BinObj
     class TransferThread
     {
         /// <summary>
-        /// The queue is static and shared by all TransferThread instances. AddXfrItem locks the
-        /// same object that ArrayQueue.Add also locks.
+        /// The queue is shared by the workers of one HotK2Bin, which hands each of them the same
+        /// queue. AddXfrItem locks the same object that ArrayQueue.Add also locks.
         /// </summary>
-        public static ArrayQueue m_xfrItemList = new ArrayQueue();
+        ArrayQueue m_xfrItemList = null;
         IXfrQueue2  m_iXfrQueue = null;
         IAppServerLog m_logger = null;
         string m_username = "";
@@ -37,8 +37,9 @@ namespace HotK2BinObj
         string m_domain = "";
         bool m_bStopTransfer = false;
 
-        public TransferThread(IXfrQueue2 iXfrQueue, IAppServerLog logger)
+        public TransferThread(IXfrQueue2 iXfrQueue, IAppServerLog logger, ArrayQueue xfrItemList)
         {
+            m_xfrItemList = xfrItemList;
             m_iXfrQueue = iXfrQueue;
             m_logger = logger;
         }
@@ -71,8 +72,8 @@ namespace HotK2BinObj
         public void StopThread()
         {
             m_bStopTransfer = true;
-            // This dummy item wakes one worker blocked in Get. That worker sees the stop flag and
-            // discards the item instead of transferring it.
+            // This dummy item wakes one worker blocked in Get. That worker, stopped or not yet,
+            // ends instead of transferring it.
             AddXfrItem("srcFoo", "dstFoo");
         }
 
@@ -96,6 +97,9 @@ namespace HotK2BinObj
                         continue;
                     }
                     XfrItem  xfrItem = (XfrItem)objXfr;
+                    // A stop item may reach a worker before its own stop flag is set.
+                    if (xfrItem.srcUml == "srcFoo")
+                        break;
 
                     srcItemInfo = String.Format("from {0} to {1}", xfrItem.srcUml, xfrItem.dstUml);
                     int xfrToken = 0;

@@ -61,13 +61,16 @@ namespace HotBinExport.Tests
         }
 
         [Fact]
-        public async Task StopReturnsWithTheTransferWorkersJoined()
+        public async Task StopReturnsWithTheTransferWorkersJoinedWhileAnotherServiceRuns()
         {
+            using RunningService other = new RunningService(export => Settings(Rule("V:/news", 0, export)));
             using RunningService service = new RunningService(export => Settings(Rule("V:/news", 0, export)));
             service.Drop("V:/news", "story.mxf", Clip);
             Assert.True(Arrives(Path.Combine(service.Export, "story.mxf.MXF"), Clip));
 
             Task stop = Task.Run(service.Stop);
+            Assert.Same(stop, await Task.WhenAny(stop, Task.Delay(TimeSpan.FromSeconds(20))));
+            stop = Task.Run(other.Stop);
             Assert.Same(stop, await Task.WhenAny(stop, Task.Delay(TimeSpan.FromSeconds(20))));
         }
     }

@@ -6,7 +6,7 @@ using HotK2BinObj;
 using StandIn;
 using Xunit;
 
-// Every test writes the one fixed settings file, and the services share TransferThread's static queue.
+// Every test writes the one fixed settings file.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace HotBinExport.Tests
@@ -100,8 +100,9 @@ namespace HotBinExport.Tests
 
         public void Dispose()
         {
+            // A stop that hangs fails its test, not the whole run.
             if (!m_stopped)
-                Stop();
+                System.Threading.Tasks.Task.Run(Stop).Wait(TimeSpan.FromSeconds(20));
             Directory.Delete(Dir, true);
         }
     }
