@@ -32,6 +32,7 @@ namespace HotK2BinObj
             {
                 string msg = string.Format("Failed to initialize the monitor thread. Error {0}", e.Message);
                 m_logger.LogMsg(EntryPtMsgType.ERR, 0, msg);
+                throw;
             }
         }
 
