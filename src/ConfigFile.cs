@@ -71,16 +71,17 @@ namespace HotK2BinObj
 
                 XmlNodeList exportRuleNodeList = exportRulesNodeList.SelectNodes("descendant::ExportRule");
                 IEnumerator etr = exportRuleNodeList.GetEnumerator();
-                // The old rules are cleared before the new ones are parsed. If any rule fails to
-                // parse, the list keeps only the rules added before the failure until the next
-                // good Update.
-                m_exportRuleList.RemoveRange(0, m_exportRuleList.Count);
+                // The old rules are replaced only once all the new ones have parsed. If any rule
+                // fails to parse, the old rules stay until the next good Update.
+                ArrayList newRuleList = new ArrayList();
                 while (etr.MoveNext())
                 {
                     XmlNode exportRuleNode = (XmlNode)etr.Current;
                     ExportRule oneNode = new ExportRule(exportRuleNode, m_logger);
-                    m_exportRuleList.Add(oneNode);
+                    newRuleList.Add(oneNode);
                 }
+                m_exportRuleList.RemoveRange(0, m_exportRuleList.Count);
+                m_exportRuleList.AddRange(newRuleList);
                 // StreamCount must be a whole number. If the element is missing or not numeric,
                 // Update throws after the rules have already been replaced.
                 return Convert.ToInt32(streamCountNodeList.InnerText);
