@@ -97,7 +97,7 @@ namespace HotK2BinObj
                         continue;
                     }
                     XfrItem  xfrItem = (XfrItem)objXfr;
-                    // A stop item may reach a worker before its own stop flag is set.
+                    // A dummy item may reach a worker before its own stop flag is set.
                     if (xfrItem.srcUml == "srcFoo")
                         break;
 

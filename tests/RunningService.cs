@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using HotK2BinObj;
 using StandIn;
 using Xunit;
@@ -102,7 +103,7 @@ namespace HotBinExport.Tests
         {
             // A stop that hangs fails its test, not the whole run.
             if (!m_stopped)
-                System.Threading.Tasks.Task.Run(Stop).Wait(TimeSpan.FromSeconds(20));
+                Task.Run(Stop).Wait(TimeSpan.FromSeconds(20));
             Directory.Delete(Dir, true);
         }
     }
