@@ -116,7 +116,7 @@ namespace HotK2BinObj
                     
                     // Each worker handles one transfer at a time, so the worker count limits how
                     // many transfers run at once.
-                    WairForXfrDone(xfrToken, srcItemInfo);
+                    WaitForXfrDone(xfrToken, srcItemInfo);
                 }
                 catch (Exception e)
                 {
@@ -127,7 +127,7 @@ namespace HotK2BinObj
            
         }
 
-        public void WairForXfrDone(int token, string context)
+        public void WaitForXfrDone(int token, string context)
         {
             try
             {
