@@ -42,26 +42,26 @@ namespace HotK2BinObj
                 configFileObj.Load("C:\\profile\\config\\HotBinExportConfig.xml");
                 XmlElement root = configFileObj.DocumentElement;
 
-                XmlNode streamCountNodeList = root.SelectSingleNode("StreamCount");
+                XmlNode streamCountNode = root.SelectSingleNode("StreamCount");
                 // The leading "//" searches the whole document, while StreamCount and Credential
                 // are looked up only as direct children of the root element.
-                XmlNode exportRulesNodeList = root.SelectSingleNode("//ExportRules");
-                XmlNode enabledNodeList = root.SelectSingleNode("//Enabled");
-                XmlNode credentialNodeList = root.SelectSingleNode("Credential");
+                XmlNode exportRulesNode = root.SelectSingleNode("//ExportRules");
+                XmlNode enabledNode = root.SelectSingleNode("//Enabled");
+                XmlNode credentialNode = root.SelectSingleNode("Credential");
 
                 // A missing Enabled element, or the exact text "false", is treated as disabled.
                 // The throw happens before the rule list is cleared, so the previously loaded
                 // rules stay in effect.
-                if (enabledNodeList == null || enabledNodeList.InnerText.Equals("false"))
+                if (enabledNode == null || enabledNode.InnerText.Equals("false"))
                     throw new Exception("The service is not enabled.");
 
-                if (credentialNodeList != null)
+                if (credentialNode != null)
                 {
                     // If a Credential element exists, all three children must exist, or InnerText
                     // is read from a null node and Update throws.
-                    string username = credentialNodeList.SelectSingleNode("UserName").InnerText;
-                    string password = credentialNodeList.SelectSingleNode("Password").InnerText;
-                    string domain = credentialNodeList.SelectSingleNode("Domain").InnerText;
+                    string username = credentialNode.SelectSingleNode("UserName").InnerText;
+                    string password = credentialNode.SelectSingleNode("Password").InnerText;
+                    string domain = credentialNode.SelectSingleNode("Domain").InnerText;
                     UserCredentials2 usercred2 = new UserCredentials2(username, password, domain, true);
                     
                     m_username = usercred2.User;
@@ -69,7 +69,7 @@ namespace HotK2BinObj
                     m_domain = usercred2.ClearDomain;
                 }
 
-                XmlNodeList exportRuleNodeList = exportRulesNodeList.SelectNodes("descendant::ExportRule");
+                XmlNodeList exportRuleNodeList = exportRulesNode.SelectNodes("descendant::ExportRule");
                 IEnumerator etr = exportRuleNodeList.GetEnumerator();
                 // The old rules are replaced only once all the new ones have parsed. If any rule
                 // fails to parse, the old rules stay until the next good Update.
@@ -77,14 +77,14 @@ namespace HotK2BinObj
                 while (etr.MoveNext())
                 {
                     XmlNode exportRuleNode = (XmlNode)etr.Current;
-                    ExportRule oneNode = new ExportRule(exportRuleNode, m_logger);
-                    newRuleList.Add(oneNode);
+                    ExportRule oneRule = new ExportRule(exportRuleNode, m_logger);
+                    newRuleList.Add(oneRule);
                 }
                 m_exportRuleList.RemoveRange(0, m_exportRuleList.Count);
                 m_exportRuleList.AddRange(newRuleList);
                 // StreamCount must be a whole number. If the element is missing or not numeric,
                 // Update throws after the rules have already been replaced.
-                return Convert.ToInt32(streamCountNodeList.InnerText);
+                return Convert.ToInt32(streamCountNode.InnerText);
 
             }
             catch (Exception e)
