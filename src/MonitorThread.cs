@@ -45,8 +45,7 @@ namespace HotK2BinObj
         {
             // Blocks until a clip is queued. It returns null only if the queue's internal removal
             // fails.
-            ClipInfo oneClip = (ClipInfo)m_newClipList.Get();
-            return oneClip;
+            return (ClipInfo)m_newClipList.Get();
         } 
         
         public void DoMonitor()
